@@ -36,6 +36,10 @@ namespace LicenseWrapper {
             }
         }
 
+        public void InitializeDongle(string driveLetter) {
+            throw new NotSupportedException();
+        }
+
         private string Encrypt(string toBeEncrypted) {
             var key = KeyPrefix + DongleSerialID();
             return AES_HMAC.SimpleEncryptWithPassword(toBeEncrypted, key);
@@ -120,7 +124,7 @@ namespace LicenseWrapper {
         private string ReadDongleLicenseTimeInfo() {
             var dongleLicenseInfoPath = DongleLicenseTimeInfoPath();
             if (!File.Exists(dongleLicenseInfoPath)) {
-                WriteTimeStringToDongle(dongleLicenseInfoPath);
+                WriteTimeStringToDongle(StringUtils.ToEnglishDateTimeString(DateTime.Now));
             }
             string license = File.ReadAllText(dongleLicenseInfoPath);
             return Decrypt(license);
@@ -155,6 +159,10 @@ namespace LicenseWrapper {
             foreach (var licenseEntry in licenseEntries) {
                 AddLicenseEntry(licenseEntry);
             }
+        }
+
+        public void DeleteLicenseEntry(LicenseEntry licenseEntry) {
+            throw new NotSupportedException();
         }
 
         public bool CheckClockRollback() {

@@ -3,12 +3,17 @@ using System.IO;
 using LicenseUtilities;
 using LicenseWrapper;
 
-// Usage: Example hw
+// Usage: Example hw|sdx
 // Writes two license entries to the chosen store, builds a pool from them and requests seats.
-ILicenseWrapper store = args.Length == 1 && args[0] == "hw" ? new HWLicenseImpl() : null;
+ILicenseWrapper store = args.Length != 1 ? null : args[0] switch
+{
+    "hw" => new HWLicenseImpl(),
+    "sdx" => new SecureDongleXLicenseImpl(),
+    _ => null
+};
 if (store == null)
 {
-    Console.Error.WriteLine("usage: Example hw");
+    Console.Error.WriteLine("usage: Example hw|sdx");
     return 1;
 }
 if (store is HWLicenseImpl)

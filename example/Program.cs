@@ -3,17 +3,18 @@ using System.IO;
 using LicenseUtilities;
 using LicenseWrapper;
 
-// Usage: Example hw|sdx
+// Usage: Example hw|sdx|usb
 // Writes two license entries to the chosen store, builds a pool from them and requests seats.
 ILicenseWrapper store = args.Length != 1 ? null : args[0] switch
 {
     "hw" => new HWLicenseImpl(),
     "sdx" => new SecureDongleXLicenseImpl(),
+    "usb" => new GenericStorageDeviceImpl(),
     _ => null
 };
 if (store == null)
 {
-    Console.Error.WriteLine("usage: Example hw|sdx");
+    Console.Error.WriteLine("usage: Example hw|sdx|usb");
     return 1;
 }
 if (store is HWLicenseImpl)

@@ -43,18 +43,16 @@ namespace LicenseUtilities
             {
                 return null;
             }
-            var body = message.Take(message.Length - TagLength).ToArray();
-            var tag = message.Skip(body.Length).ToArray();
-            var authKey = DeriveKey(password, message.Skip(SaltLength).Take(SaltLength).ToArray());
-            if (!CryptographicOperations.FixedTimeEquals(HMACSHA256.HashData(authKey, body), tag))
+            var body = message[..^TagLength];
+            var authKey = DeriveKey(password, message[SaltLength..(2 * SaltLength)]);
+            if (!CryptographicOperations.FixedTimeEquals(HMACSHA256.HashData(authKey, body), message[^TagLength..]))
             {
                 return null;
             }
             using (var aes = Aes.Create())
             {
-                aes.Key = DeriveKey(password, message.Take(SaltLength).ToArray());
-                var iv = message.Skip(2 * SaltLength).Take(IvLength).ToArray();
-                return Encoding.UTF8.GetString(aes.DecryptCbc(body.Skip(HeaderLength).ToArray(), iv));
+                aes.Key = DeriveKey(password, message[..SaltLength]);
+                return Encoding.UTF8.GetString(aes.DecryptCbc(body[HeaderLength..], body[(2 * SaltLength)..HeaderLength]));
             }
         }
 

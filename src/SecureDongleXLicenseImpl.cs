@@ -143,14 +143,14 @@ namespace LicenseWrapper
                 return result;
             }
 
-            byte[] licenseRawBytex = ReadMemoryBlock(0);
+            byte[] licenseRawBytes = ReadMemoryBlock(0);
             // The first two bytes of block 0 hold the entry count. Entries follow immediately
             // after.
-            short numEntries = BitConverter.ToInt16(licenseRawBytex, 0);
+            short numEntries = BitConverter.ToInt16(licenseRawBytes, 0);
 
             _log.InfoFormat("{0} total licenese entries", numEntries);
 
-            var licEntryRawBytex = new byte[NumBytesPerLicenseEntry];
+            var licEntryRawBytes = new byte[NumBytesPerLicenseEntry];
             // The count occupies bytes 0 and 1, so the first entry starts at byte 2 (8/4).
             var offset = NumBytesPerLicenseEntry/4;
 
@@ -158,14 +158,14 @@ namespace LicenseWrapper
             // holds at most 63 entries.
             for(ushort entryInd = 0; entryInd < numEntries; entryInd++)
             {
-                Array.Copy(licenseRawBytex, offset, licEntryRawBytex, 0,
+                Array.Copy(licenseRawBytes, offset, licEntryRawBytes, 0,
                     NumBytesPerLicenseEntry);
 
                 var entry = new LicenseEntry
                 {
-                    LicenseTypeId = BitConverter.ToUInt16(licEntryRawBytex, 0),
-                    NumberOfSeats = BitConverter.ToUInt16(licEntryRawBytex, 2),
-                    ExpirationDate = GetByteCodedDate(licEntryRawBytex),
+                    LicenseTypeId = BitConverter.ToUInt16(licEntryRawBytes, 0),
+                    NumberOfSeats = BitConverter.ToUInt16(licEntryRawBytes, 2),
+                    ExpirationDate = GetByteCodedDate(licEntryRawBytes),
                     EntryInd = entryInd
                 };
                 
@@ -198,18 +198,18 @@ namespace LicenseWrapper
         {
             try
             {
-                var bytex = new byte[512];
+                var bytes = new byte[SdxBlockSize];
 
                 var newLicEnts = licenseEntries as LicenseEntry[] ?? licenseEntries.ToArray();
                 // Only the low two bytes of the int count are copied, which matches the Int16 that
                 // readers expect.
-                Array.Copy(BitConverter.GetBytes(newLicEnts.Count()), bytex, 2);
+                Array.Copy(BitConverter.GetBytes(newLicEnts.Count()), bytes, 2);
 
                 int i = 0;
                 foreach (LicenseEntry licenseEntry in newLicEnts)
                 {
-                    int offset = 2 + (i*8);
-                    Array.Copy(ConvertLicenseEntryToBytes(licenseEntry), 0, bytex, offset, 8);
+                    int offset = 2 + (i*NumBytesPerLicenseEntry);
+                    Array.Copy(ConvertLicenseEntryToBytes(licenseEntry), 0, bytes, offset, NumBytesPerLicenseEntry);
                     i++;
                 }
 
@@ -221,7 +221,7 @@ namespace LicenseWrapper
                 {
                     try
                     {
-                        WriteMemoryBlock(0, bytex);
+                        WriteMemoryBlock(0, bytes);
                         memoryWrittenSuccessfully = true;
                     }
                     catch (Exception exception)
@@ -257,9 +257,9 @@ namespace LicenseWrapper
             Array.Copy(BitConverter.GetBytes(numEntries + 1), bytes, 2);
 
             // Offset to start where the next license entry will reside
-            int offset = 0 + 2 + (numEntries*8);
+            int offset = 2 + (numEntries*NumBytesPerLicenseEntry);
 
-            Array.Copy(ConvertLicenseEntryToBytes(newLicenseEntry), 0, bytes, offset, 8);
+            Array.Copy(ConvertLicenseEntryToBytes(newLicenseEntry), 0, bytes, offset, NumBytesPerLicenseEntry);
 
             WriteMemoryBlock(0, bytes);
         }
@@ -410,7 +410,7 @@ namespace LicenseWrapper
 
         public void UpdateLicenseEntries(IList<LicenseEntry> licenseEntries)
         {
-            var bytes = new byte[512];
+            var bytes = new byte[SdxBlockSize];
 
             if (licenseEntries != null)
             {
@@ -421,8 +421,8 @@ namespace LicenseWrapper
                 int offset = 2;
                 foreach (var licenseEntry in licenseEntries)
                 {
-                    Array.Copy(ConvertLicenseEntryToBytes(licenseEntry), 0, bytes, offset, 8);
-                    offset += 8;
+                    Array.Copy(ConvertLicenseEntryToBytes(licenseEntry), 0, bytes, offset, NumBytesPerLicenseEntry);
+                    offset += NumBytesPerLicenseEntry;
                 }
             }
 

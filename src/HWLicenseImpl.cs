@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -55,7 +56,7 @@ namespace LicenseWrapper {
             File.WriteAllText(DongleLicenseInfoPath(), "");
         }
 
-        public void UpdateLicenseEntries(System.Collections.Generic.IList<LicenseEntry> licenseEntries) {
+        public void UpdateLicenseEntries(IList<LicenseEntry> licenseEntries) {
             ClearLicenseEntries();
             AddLicenseEntries(licenseEntries);
         }
@@ -64,9 +65,9 @@ namespace LicenseWrapper {
             return true;
         }
 
-        public System.Collections.Generic.IList<LicenseEntry> GetLicenseList() {
+        public IList<LicenseEntry> GetLicenseList() {
             var licenseInfo = ReadDongleLicenseInfo();
-            var licenseEntries = new System.Collections.Generic.List<LicenseEntry>();
+            var licenseEntries = new List<LicenseEntry>();
 
             try {
                 _log.Info("License info data available: " + (licenseInfo!="" && licenseInfo!=null ? "yes" : "no"));
@@ -108,8 +109,7 @@ namespace LicenseWrapper {
         }
 
         private string ReadDongleLicenseInfo() {
-            var dongleLicenseInfoPath = DongleLicenseInfoPath();
-            string license = File.ReadAllText(dongleLicenseInfoPath);
+            string license = File.ReadAllText(DongleLicenseInfoPath());
             if(string.IsNullOrEmpty(license)) {
                 _log.Info("License null or empty");
                 return "";
@@ -155,7 +155,7 @@ namespace LicenseWrapper {
         }
         #endregion
 
-        public void AddLicenseEntries(System.Collections.Generic.IEnumerable<LicenseEntry> licenseEntries) {
+        public void AddLicenseEntries(IEnumerable<LicenseEntry> licenseEntries) {
             foreach (var licenseEntry in licenseEntries) {
                 AddLicenseEntry(licenseEntry);
             }

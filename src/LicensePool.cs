@@ -257,7 +257,7 @@ namespace LicenseWrapper {
                     return "invalidsn";
                 }
                 try {
-                    upgradeLicenseList = upgrader.TranslateUpgradeList(text) as List<LicenseEntry>;
+                    upgradeLicenseList = upgrader.TranslateUpgradeList(text);
                 } catch (Exception e) {
                     _log.Warn("Unable to translate upgrade list.", e);
                     return "invalidpack";
@@ -302,7 +302,7 @@ namespace LicenseWrapper {
             try {
                 using (var upgrader = new UpgradePackager()) {
                     var upgradeLicenseEntries =
-                        upgrader.TranslateUpgradeList(HexEncoder.DecryptAndDecode(encryptedLicensePackage)) as List<LicenseEntry>;
+                        upgrader.TranslateUpgradeList(HexEncoder.DecryptAndDecode(encryptedLicensePackage));
                     if (upgradeLicenseEntries == null) {
                         _log.Warn("Upgrade package is empty.");
                         return false;
